@@ -1,0 +1,22 @@
+using System.Runtime.CompilerServices;
+using System.CodeDom.Compiler;
+using System.Configuration;
+using System.Diagnostics;
+
+namespace Mpi.Properties
+{
+  [CompilerGenerated]
+  [GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "9.0.0.0")]
+  internal sealed class Settings : ApplicationSettingsBase
+  {
+    private static Settings defaultInstance = (Settings) SettingsBase.Synchronized((SettingsBase) new Settings());
+
+    public static Settings Default
+    {
+      [DebuggerNonUserCode] get
+      {
+        return Settings.defaultInstance;
+      }
+    }
+  }
+}
