@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -24,6 +25,35 @@ namespace Mpi.Tests
                     Assert.Equal("tagged", world.Receive<string>(1, Constants.AnyTag));
                     Assert.Throws<TimeoutException>(
                         () => world.Receive<int>(2, "nobody", TimeSpan.FromMilliseconds(200)));
+                }
+            });
+        }
+
+        [Fact]
+        public void ReceiveFromGivenRankAfterAnySourceReceivesOnTheSameTag()
+        {
+            TestGroup.Run("Four", comms =>
+            {
+                Comm world = comms["World"];
+                TimeSpan timeout = TimeSpan.FromSeconds(10);
+                if (world.Rank == 0)
+                {
+                    string first = world.Receive<string>(Constants.AnySource, "t", timeout);
+                    string second = world.Receive<string>(Constants.AnySource, "t", timeout);
+                    Assert.Equal("from 1, from 2", string.Join(", ", new[] { first, second }.OrderBy(s => s)));
+                }
+                else if (world.Rank < 3)
+                {
+                    world.Send<string>(0, "t", "from " + world.Rank, timeout);
+                }
+                world.Barrier(timeout);
+                if (world.Rank == 1)
+                {
+                    world.Send<string>(0, "t", "again", timeout);
+                }
+                if (world.Rank == 0)
+                {
+                    Assert.Equal("again", world.Receive<string>(1, "t", timeout));
                 }
             });
         }

@@ -70,10 +70,10 @@ namespace Mpi
                     if (commQ.TryGetValue(Constants.AnySource, out rankQAny))
                     {
                         Queue<Request> tagQAny;
-                        if (rankQAny.TryGetValue(Constants.AnyTag, out tagQAny) ||
-                            rankQAny.TryGetValue(t.Tag, out tagQAny))
+                        if ((rankQAny.TryGetValue(Constants.AnyTag, out tagQAny) && tagQAny.Count > 0) ||
+                            (rankQAny.TryGetValue(t.Tag, out tagQAny) && tagQAny.Count > 0))
                         {
-                            return (tagQAny.Count > 0) ? tagQAny.Dequeue() : null;
+                            return tagQAny.Dequeue();
                         }
                     }
 
@@ -82,10 +82,10 @@ namespace Mpi
                     if (commQ.TryGetValue(t.Source, out rankQ))
                     {
                         Queue<Request> tagQAny;
-                        if (rankQ.TryGetValue(Constants.AnyTag, out tagQAny) ||
-                            rankQ.TryGetValue(t.Tag, out tagQAny))
+                        if ((rankQ.TryGetValue(Constants.AnyTag, out tagQAny) && tagQAny.Count > 0) ||
+                            (rankQ.TryGetValue(t.Tag, out tagQAny) && tagQAny.Count > 0))
                         {
-                            return (tagQAny.Count > 0) ? tagQAny.Dequeue() : null;
+                            return tagQAny.Dequeue();
                         }
                     }
                 }
