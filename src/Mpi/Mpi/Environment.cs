@@ -99,42 +99,42 @@ namespace Mpi
                 throw new ArgumentException("Could not find Mpi config section");
             }
 
-            EnvironmentElementCollection eleemnts = section.EnvironmentElements;
+            EnvironmentElementCollection elements = section.EnvironmentElements;
 
-            if (eleemnts == null)
+            if (elements == null)
             {
                 throw new ArgumentException("Could not find Environment config section");
             }
 
-            EnvironmentElement envElements = eleemnts[environmentConfigName];
+            EnvironmentElement envElement = elements[environmentConfigName];
 
-            if (envElements == null)
+            if (envElement == null)
             {
                 throw new ArgumentException(environmentConfigName);
             }
 
-            HostElementCollection hostElements = envElements.HostElements;
+            HostElementCollection hostElements = envElement.HostElements;
 
             if (hostElements == null)
             {
                 throw new ArgumentException("Could not find Hosts config section");
             }
 
-            string[] hostIds;
+            string[] commNames;
             Host host;
             foreach (HostElement element in hostElements)
             {
                 if (element.Comms != null)
                 {
-                    hostIds = element.Comms.Split(
+                    commNames = element.Comms.Split(
                         new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-                    for (int i = 0; i < hostIds.Length; i++)
+                    for (int i = 0; i < commNames.Length; i++)
                     {
-                        hostIds[i] = hostIds[i].Trim();
+                        commNames[i] = commNames[i].Trim();
                     }
-                    if (hostIds.Length > 0)
+                    if (commNames.Length > 0)
                     {
-                        host = new Host(element.Client, element.Service, hostIds);
+                        host = new Host(element.Client, element.Service, commNames);
                         hosts.Add(host);
                     }
                 }

@@ -13,7 +13,7 @@ namespace Mpi
         ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class MpiService : IMpiService
     {
-        RequestQueue msgsReqstQ;
+        RequestQueue requestQueue;
         object syncObj;
 
         /// <summary>
@@ -22,7 +22,7 @@ namespace Mpi
         public MpiService()
         {
             syncObj = new object();
-            msgsReqstQ = new RequestQueue();
+            requestQueue = new RequestQueue();
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Mpi
             {
                 while (true)
                 {
-                    while((request = msgsReqstQ.Dequeue(message)) == null)
+                    while((request = requestQueue.Dequeue(message)) == null)
                     {
                         if(timeout == Constants.Infinite)
                         {
@@ -84,7 +84,7 @@ namespace Mpi
         {
             lock (syncObj)
             {
-                msgsReqstQ.Enqueue(request);
+                requestQueue.Enqueue(request);
                 Monitor.PulseAll(syncObj);
             }
         }

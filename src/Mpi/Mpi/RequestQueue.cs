@@ -19,59 +19,59 @@ namespace Mpi
             get { return syncObj; }
         }
 
-        public void Enqueue(Request v)
+        public void Enqueue(Request request)
         {
             lock (SyncLock)
             {
-                if (v == null || v.Comm == null || v.Tag == null)
+                if (request == null || request.Comm == null || request.Tag == null)
                 {
-                    throw new ArgumentNullException("v");
+                    throw new ArgumentNullException("request");
                 }
 
                 Dictionary<int, Dictionary<string, Queue<Request>>> commQ;
-                if (!queue.TryGetValue(v.Comm, out commQ))
+                if (!queue.TryGetValue(request.Comm, out commQ))
                 {
                     commQ = new Dictionary<int, Dictionary<string, Queue<Request>>>();
-                    queue.Add(v.Comm, commQ);
+                    queue.Add(request.Comm, commQ);
                 }
 
                 Dictionary<string, Queue<Request>> rankQ;
-                if (!commQ.TryGetValue(v.Source, out rankQ))
+                if (!commQ.TryGetValue(request.Source, out rankQ))
                 {
                     rankQ = new Dictionary<string, Queue<Request>>();
-                    commQ.Add(v.Source, rankQ);
+                    commQ.Add(request.Source, rankQ);
                 }
 
                 Queue<Request> tagQ;
-                if (!rankQ.TryGetValue(v.Tag, out tagQ))
+                if (!rankQ.TryGetValue(request.Tag, out tagQ))
                 {
                     tagQ = new Queue<Request>();
-                    rankQ.Add(v.Tag, tagQ);
+                    rankQ.Add(request.Tag, tagQ);
                 }
 
-                tagQ.Enqueue(v);
+                tagQ.Enqueue(request);
             }
         }
 
-        public Request Dequeue(Message t)
+        public Request Dequeue(Message message)
         {
             lock (SyncLock)
             {
-                if (t == null || t.Comm == null || t.Tag == null)
+                if (message == null || message.Comm == null || message.Tag == null)
                 {
-                    throw new ArgumentNullException("t");
+                    throw new ArgumentNullException("message");
                 }
 
 
                 Dictionary<int, Dictionary<string, Queue<Request>>> commQ;
-                if (queue.TryGetValue(t.Comm, out commQ))
+                if (queue.TryGetValue(message.Comm, out commQ))
                 {
                     Dictionary<string, Queue<Request>> rankQAny;
                     if (commQ.TryGetValue(Constants.AnySource, out rankQAny))
                     {
                         Queue<Request> tagQAny;
                         if ((rankQAny.TryGetValue(Constants.AnyTag, out tagQAny) && tagQAny.Count > 0) ||
-                            (rankQAny.TryGetValue(t.Tag, out tagQAny) && tagQAny.Count > 0))
+                            (rankQAny.TryGetValue(message.Tag, out tagQAny) && tagQAny.Count > 0))
                         {
                             return tagQAny.Dequeue();
                         }
@@ -79,13 +79,13 @@ namespace Mpi
 
                     Dictionary<string, Queue<Request>> rankQ;
                     // check for a request matching the source, tag and comm id
-                    if (commQ.TryGetValue(t.Source, out rankQ))
+                    if (commQ.TryGetValue(message.Source, out rankQ))
                     {
-                        Queue<Request> tagQAny;
-                        if ((rankQ.TryGetValue(Constants.AnyTag, out tagQAny) && tagQAny.Count > 0) ||
-                            (rankQ.TryGetValue(t.Tag, out tagQAny) && tagQAny.Count > 0))
+                        Queue<Request> tagQ;
+                        if ((rankQ.TryGetValue(Constants.AnyTag, out tagQ) && tagQ.Count > 0) ||
+                            (rankQ.TryGetValue(message.Tag, out tagQ) && tagQ.Count > 0))
                         {
-                            return tagQAny.Dequeue();
+                            return tagQ.Dequeue();
                         }
                     }
                 }
