@@ -123,8 +123,7 @@ namespace Mpi
             hosts[Rank].Service.PostRequest(request);
 
             Message message = request.WaitForMessage();
-            T data = (T)message.Data;
-            return data;
+            return (T)message.Data;
         }
 
         /// <summary>
@@ -677,8 +676,7 @@ namespace Mpi
             }
             if (right > 0 && right < Size)
             {
-                T[] data_right = null;
-                data_right = Receive<T[]>(right, reduce_id, timeout);
+                T[] data_right = Receive<T[]>(right, reduce_id, timeout);
                 for (int i = 0; i < data_right.Length; i++)
                 {
                     data_left[i] = operation(data_left[i], data_right[i]);

@@ -141,8 +141,6 @@ namespace Mpi
             }
 
             CreateComms();
-
-            return;
         }
 
         /// <summary>

@@ -159,9 +159,7 @@ namespace Mpi
 
         static Type ServiceType(string name)
         {
-            Type serviceType = null;
-            
-            serviceType = Type.GetType(name, false);
+            Type serviceType = Type.GetType(name, false);
 
             if(serviceType == null)
             {

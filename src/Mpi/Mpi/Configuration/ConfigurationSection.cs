@@ -10,9 +10,7 @@ namespace Mpi
         {
             get
             {
-                EnvironmentElementCollection result =
-                    (EnvironmentElementCollection)this["Environments"];
-                return result;
+                return (EnvironmentElementCollection)this["Environments"];
             }
         }
     }
@@ -61,9 +59,7 @@ namespace Mpi
         {
             get
             {
-                HostElementCollection result =
-                    (HostElementCollection)this["Hosts"];
-                return result;
+                return (HostElementCollection)this["Hosts"];
             }
         }
     }

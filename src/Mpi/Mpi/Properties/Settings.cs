@@ -9,7 +9,7 @@ namespace Mpi.Properties
   [GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "9.0.0.0")]
   internal sealed class Settings : ApplicationSettingsBase
   {
-    private static Settings defaultInstance = (Settings) SettingsBase.Synchronized((SettingsBase) new Settings());
+    private static Settings defaultInstance = (Settings) SettingsBase.Synchronized(new Settings());
 
     public static Settings Default
     {
